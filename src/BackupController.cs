@@ -176,7 +176,7 @@ namespace api.Controllers
                     BackupConfigurationDetails configuration;
                     try
                     {
-                        configuration = _backupConfigurationManager.GetBackupConfiguration(backupAction.BackupConfigurationId);
+                        configuration = _backupConfigurationManager.GetBackupConfiguration(backupAction.BackupConfigurationId) ?? throw new ArgumentException("Unknown backup configuration");
                     }
                     catch (Exception exception)
                     {

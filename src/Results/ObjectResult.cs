@@ -1,0 +1,10 @@
+namespace api.Results
+{
+    public class ObjectResult : Microsoft.AspNetCore.Mvc.ObjectResult
+    {
+        public ObjectResult(object value) : base(value)
+        {
+            StatusCode = 200;
+        }
+    }
+}
