@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -46,7 +47,7 @@ namespace Dorrevio.Tests
         public async Task<HttpClient> SignIn(string username = "alice")
         {
             var client = Client();
-            var ticket = await Json(await client.PostAsJsonAsync("v1.0/auth/appuser", new { username, password = username + "-pass" }));
+            var ticket = await Json(client.PostAsJsonAsync("v1.0/auth/appuser", new { username, password = username + "-pass" }));
             client.DefaultRequestHeaders.Add("X-Auth-Token", ticket.GetProperty("authToken").GetString());
             return client;
         }
@@ -62,7 +63,20 @@ namespace Dorrevio.Tests
         public int AddAgent(string status, string agentKey, bool isDeleted = false) =>
             Sql<int>("INSERT INTO MachineAgent (AccountId, MachineName, AgentKey, Status, IsDeleted) VALUES ('1001', 'db-host-1', @agentKey, @status, @isDeleted) RETURNING MachineAgentId", new { status, agentKey, isDeleted });
 
-        public static async Task<JsonElement> Json(HttpResponseMessage response) => await response.Content.ReadFromJsonAsync<JsonElement>();
+        public static async Task<int> CreateConfig(HttpClient client, int machineAgentId, string startTimeLocal = "02:30", string timeZoneId = "America/Chicago") =>
+            (await Json(client.PostAsJsonAsync("v1.0/backup-configuration", new
+            {
+                name = "nightly", machineAgentId, frequency = "Daily", startTimeLocal, timeZoneId, emailAddress = "ops@example.com",
+                inclusions = new[] { new { filePathEncoded = "%2Fdata" }, new { filePathEncoded = (string)null } }
+            }))).GetProperty("backupConfigurationId").GetInt32();
+
+        public static async Task<JsonElement> Json(Task<HttpResponseMessage> response) => await (await response).Content.ReadFromJsonAsync<JsonElement>();
+
+        public static async Task<(HttpStatusCode, string)> Answer(Task<HttpResponseMessage> response) => ((await response).StatusCode, await (await response).Content.ReadAsStringAsync());
+
+        public static async Task<HttpStatusCode> Status(Task<HttpResponseMessage> response) => (await response).StatusCode;
+
+        public static bool Lists(JsonElement list, int id, string property = "backupConfigurationId") => list.EnumerateArray().Any(e => e.GetProperty(property).GetInt32() == id);
 
         public static FormUrlEncodedContent Form(params (string, string)[] fields) => new FormUrlEncodedContent(fields.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)));
 
