@@ -116,6 +116,7 @@ namespace api.Controllers
                 if (backupconfigurationID != default(int))
                 {
                     var backup = _backupConfigManager.GetBackupConfiguration(backupconfigurationID); //find the backup config
+                    if (backup?.Config.SourceMachine == null) return StatusCode((int)HttpStatusCode.NotFound, Dorrevio.Net.Services.Errors.APIErrors.NOT_FOUND);
                     // Databases are found by the source machine's name, not by the configuration
                     // id.
                     var machine = backup.Config.SourceMachine.MachineName;
@@ -305,13 +306,13 @@ namespace api.Controllers
 
         [RequiresValidLoginTicket(true)]
         [HttpPut("{backupConfigurationId}")]
-        public ActionResult UpdateBackupConfiguration(BackupConfigurationViewModel viewModel)
+        public ActionResult UpdateBackupConfiguration(int backupConfigurationId, BackupConfigurationViewModel viewModel)
         {
             ActionResult result = null;
-            // Unlike create, update neither checks the machine nor wraps its work in a ScopeLog,
-            // and it works from the id carried in the view model, not the route.
+            // Unlike create, update neither checks the machine nor wraps its work in a ScopeLog.
             if (ModelState.IsValid)
             {
+                viewModel.BackupConfigurationId = backupConfigurationId;
                 foreach (var file in viewModel.Inclusions)
                 {
                     if (file.FilePathEncoded == null) { file.FilePathEncoded = ""; }

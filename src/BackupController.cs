@@ -137,11 +137,9 @@ namespace api.Controllers
             {
                 if (ModelState.IsValid)
                 {
-                    var backupId = _backupManager.InsertBackup(missedBackup.BackupConfigurationId, Backup.BackupState.MissedBackupRecorded);
                     var updateToMissed = new BackupReportViewModel
                     {
                         BackupConfigurationId = missedBackup.BackupConfigurationId,
-                        BackupId = backupId,
                         CurrentState = (int)Backup.BackupState.MissedBackupRecorded,
                         StartedTime = missedBackup.ScheduledTime,
                         EndedTime = missedBackup.ScheduledTime,
@@ -153,6 +151,7 @@ namespace api.Controllers
                         return StatusCode(409, APIErrors.DUPLICATE);
                     }
 
+                    updateToMissed.BackupId = _backupManager.InsertBackup(missedBackup.BackupConfigurationId, Backup.BackupState.MissedBackupRecorded);
                     _backupManager.CompleteBackup(updateToMissed);
                     return NoContent();
                 }

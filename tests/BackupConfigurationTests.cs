@@ -34,6 +34,7 @@ namespace Dorrevio.Tests
             Assert.True(Lists(await Json(client.GetAsync($"v1.0/backup-configuration/system/{agentId}")), id));
             Assert.Equal("[{\"name\":\"orders\"},{\"name\":\"customers\"}]", await client.GetStringAsync($"v1.0/backup-configuration/databases/{id}"));
             Assert.Equal("[]", await client.GetStringAsync("v1.0/backup-configuration/databases/0"));
+            Assert.Equal((HttpStatusCode.NotFound, "NOT_FOUND"), await Answer(client.GetAsync("v1.0/backup-configuration/databases/99999")));
         }
 
         [Fact]
@@ -53,7 +54,7 @@ namespace Dorrevio.Tests
             var id = await CreateConfig(client, _api.AddAgent("Active", "update-key"));
             var update = client.PutAsJsonAsync($"v1.0/backup-configuration/{id}", new
             {
-                backupConfigurationId = id, name = "weekly", isActive = true, startTimeLocal = "03:00", timeZoneId = "UTC", inclusions = new[] { new { filePathEncoded = "%2Fhome" } }
+                name = "weekly", isActive = true, startTimeLocal = "03:00", timeZoneId = "UTC", inclusions = new[] { new { filePathEncoded = "%2Fhome" } }
             });
             Assert.Equal(HttpStatusCode.OK, await Status(update));
             var config = await Json(client.GetAsync($"v1.0/backup-configuration/{id}"));

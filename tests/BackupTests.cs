@@ -70,6 +70,7 @@ namespace Dorrevio.Tests
 
             Assert.Equal(HttpStatusCode.NoContent, await Status(client.PutAsJsonAsync("v1.0/backup/missed", missed)));
             Assert.Equal((HttpStatusCode.Conflict, "DUPLICATE"), await Answer(client.PutAsJsonAsync("v1.0/backup/missed", missed)));
+            Assert.Equal(1, _api.Sql<int>("SELECT COUNT(*) FROM Backup WHERE BackupConfigurationId = @configId", new { configId }));
             Assert.False(Lists(await Json(client.GetAsync("v1.0/backup/missed")), configId));
             var bob = await _api.SignIn("bob");
             Assert.Equal(HttpStatusCode.Forbidden, await Status(bob.GetAsync("v1.0/backup/missed")));
