@@ -104,27 +104,27 @@ namespace api.Controllers
         }
 
         [RequiresValidLoginTicket(true)]
-        [HttpGet("databases/{backupconfigurationID}")]
-        public ActionResult GetBackupDatabases(int backupconfigurationID)
+        [HttpGet("databases/{backupConfigurationId}")]
+        public ActionResult GetBackupDatabases(int backupConfigurationId)
         {
             using (new ScopeLog())
             {
-                List<database> BackupDatabases = new List<database>();
+                List<database> backupDatabases = new List<database>();
 
                 // An id of 0, the default int, skips the lookup and returns 200 with an empty
                 // list.
-                if (backupconfigurationID != default(int))
+                if (backupConfigurationId != default(int))
                 {
-                    var backup = _backupConfigManager.GetBackupConfiguration(backupconfigurationID); //find the backup config
+                    var backup = _backupConfigManager.GetBackupConfiguration(backupConfigurationId); //find the backup config
                     if (backup?.Config.SourceMachine == null) return StatusCode((int)HttpStatusCode.NotFound, Dorrevio.Net.Services.Errors.APIErrors.NOT_FOUND);
                     // Databases are found by the source machine's name, not by the configuration
                     // id.
                     var machine = backup.Config.SourceMachine.MachineName;
 
-                    BackupDatabases = DorrevioDBaaSManager.GetInstanceDatabases(machine); //query RO by instancename
+                    backupDatabases = DorrevioDBaaSManager.GetInstanceDatabases(machine); //query RO by instancename
                 }
 
-                return new ObjectResult(BackupDatabases);
+                return new ObjectResult(backupDatabases);
             }
         }
 
@@ -165,7 +165,7 @@ namespace api.Controllers
                         {
                             // A new AgentManager bound to this agent's key is created for the
                             // call; the injected manager is only used to look the agent up.
-                            AgentManager mam = new AgentManager(machineAgent.AgentKey);
+                            AgentManager machineAgentManager = new AgentManager(machineAgent.AgentKey);
 
                             // The pattern arrives percent-encoded, for example C%3A%5CData becomes
                             // C:\Data before it is sent; a missing pattern is sent as an empty
@@ -176,7 +176,7 @@ namespace api.Controllers
                             // the pattern, the password as received in EncryptedPassword, and the
                             // backup's source machine. Its response is returned unchanged in a
                             // 200.
-                            var response = mam.BrowseBackup(
+                            var response = machineAgentManager.BrowseBackup(
                                     backup.BackupConfigurationId,
                                     backup.SnapshotId,
                                     pattern,
@@ -288,8 +288,8 @@ namespace api.Controllers
                     var scheduleId = _backupConfigManager.CreateBackupConfigurationSchedule(schedule);
 
                     //insert or update email prefs
-                    EmailPreferences ep = (EmailPreferences)viewModel;
-                    _backupConfigManager.InsertUpdateEmailPreferences(ep);
+                    EmailPreferences emailPreferences = (EmailPreferences)viewModel;
+                    _backupConfigManager.InsertUpdateEmailPreferences(emailPreferences);
 
                     // The 200 body is the freshly read configuration, so it reflects stored values
                     // and the adjusted schedule.
@@ -339,8 +339,8 @@ namespace api.Controllers
                 _backupConfigManager.UpdateBackupConfigurationSchedule((BackupConfigurationSchedule)viewModel);
 
                 //insert or update email prefs
-                EmailPreferences ep = (EmailPreferences)viewModel;
-                _backupConfigManager.InsertUpdateEmailPreferences(ep);
+                EmailPreferences emailPreferences = (EmailPreferences)viewModel;
+                _backupConfigManager.InsertUpdateEmailPreferences(emailPreferences);
 
                 // Success returns an empty 200, not the updated configuration as create does.
                 result = Ok();
@@ -354,11 +354,10 @@ namespace api.Controllers
 
         [RequiresValidLoginTicket(true)]
         [HttpDelete("{backupConfigurationId}")]
-        public ActionResult DeleteBackupConfiguration(int backupconfigurationID)
+        public ActionResult DeleteBackupConfiguration(int backupConfigurationId)
         {
-            // The route segment backupConfigurationId binds to backupconfigurationID because route
-            // binding ignores case; 200 is returned unless the manager throws.
-            _backupConfigManager.DeleteBackupConfiguration(backupconfigurationID);
+            // 200 is returned unless the manager throws.
+            _backupConfigManager.DeleteBackupConfiguration(backupConfigurationId);
             return Ok();
         }
     }
