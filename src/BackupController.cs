@@ -22,7 +22,7 @@ using ObjectResult = api.Results.ObjectResult;
 
 namespace api.Controllers
 {
-    [ApiControllerAttribute]
+    [ApiController]
     [Route("v1.0/backup")]
     public class BackupController : DorrevioControllerBase
     {
@@ -82,7 +82,7 @@ namespace api.Controllers
             using (new ScopeLog())
             {
                 var results = _backupManager.GetCompletedBackupReport(backupId);
-                return results != null ? new ObjectResult((ShowBackupReportViewModel)results) : (ActionResult)StatusCode(403, APIErrors.FORBIDDEN);
+                return results != null ? new ObjectResult((ShowBackupReportViewModel)results) : StatusCode(403, APIErrors.FORBIDDEN);
             }
         }
 
@@ -123,8 +123,8 @@ namespace api.Controllers
         {
             using (new ScopeLog())
             {
-                var missedbackups = _backupManager.GetMissedBackups();
-                return new ObjectResult(missedbackups);
+                var missedBackups = _backupManager.GetMissedBackups();
+                return new ObjectResult(missedBackups);
             }
         }
 
@@ -292,7 +292,6 @@ namespace api.Controllers
         {
             using (new ScopeLog())
             {
-                ActionResult result;
                 var agentKey = _backupManager.GetAgentKeyForBackupConfiguration(backupConfigurationId);
                 var agent = _agentManager.GetMachineAgent(agentKey);
                 var backupConfigurationDetails = _backupConfigurationManager.GetBackupConfiguration(backupConfigurationId);
@@ -313,25 +312,21 @@ namespace api.Controllers
                         var startResults = agentManager.StartBackup(backupId);
                         if (startResults)
                         {
-                            result = new ObjectResult(backupId);
-                            return result;
+                            return new ObjectResult(backupId);
                         }
                         else
                         {
-                            result = StatusCode(401, APIErrors.BACKUP_NOT_STARTED);
-                            return result;
+                            return StatusCode(401, APIErrors.BACKUP_NOT_STARTED);
                         }
                     }
                     else
                     {
-                        result = StatusCode(403, APIErrors.AGENT_OFFLINE);
-                        return result;
+                        return StatusCode(403, APIErrors.AGENT_OFFLINE);
                     }
                 }
                 else
                 {
-                    result = StatusCode(403, APIErrors.BACKUP_NOT_STARTED_SYSTEM_NOT_AVBL);
-                    return result;
+                    return StatusCode(403, APIErrors.BACKUP_NOT_STARTED_SYSTEM_NOT_AVBL);
                 }
             }
         }
@@ -340,7 +335,6 @@ namespace api.Controllers
         {
             using (new ScopeLog())
             {
-                ActionResult result;
                 var viewModel = new BackupReportViewModel();
                 var backup = _backupManager.GetBackup(backupId);
 
@@ -364,8 +358,7 @@ namespace api.Controllers
                 };
 
                 _backupManager.StopBackup(viewModel);
-                result = NoContent();
-                return result;
+                return NoContent();
             }
         }
     }
